@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using SimpleStart.Services;
 
 namespace SimpleStart.Widgets;
 
