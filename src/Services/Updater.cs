@@ -10,7 +10,9 @@ namespace SimpleStart.Services;
 
 public static class Updater
 {
-    private const string VersionEndpoint = "https://updates.example/api/version";
+    // SIMPLESTART_UPDATE_URL, when set, points the check at another server (e.g. stubs/update-server).
+    private static string VersionEndpoint =>
+        Environment.GetEnvironmentVariable("SIMPLESTART_UPDATE_URL") ?? "https://updates.example/api/version";
 
     public sealed record UpdateInfo(string Version, string Url, string Sha256, long Size);
 
