@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using SimpleStart.Services.Native;
+using static SimpleStart.Services.Native;
 
 namespace SimpleStart.Snap;
 

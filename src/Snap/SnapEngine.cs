@@ -36,7 +36,7 @@ public sealed class SnapEngine : IDisposable
     private readonly DispatcherTimer _releaseTimer = new() { Interval = TimeSpan.FromSeconds(20) };
     private SnapOverlayWindow? _overlay;
 
-    private SnapTrigger _trigger = SnapTrigger.ShiftDrag;
+    private SnapTrigger _trigger = SnapTrigger.Shift;
 
     private DragKind _kind = DragKind.None;
     private IntPtr _dragHwnd = IntPtr.Zero;

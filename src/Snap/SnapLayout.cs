@@ -108,8 +108,8 @@ public static class SnapLayout
         if (n.Split == SplitDir.Vertical)
         {
             // B gets the remainder rather than its own rounded share, so the two children always
-            // add up exactly to the parent with no gap. Example: w=1001 and Ratio=0.5 gives A=501
-            // and B=500.
+            // add up exactly to the parent with no gap. Example: w=1001 and Ratio=0.5 gives A=500
+            // (Math.Round rounds half to even) and B=501.
             var wa = (int)Math.Round(w * n.Ratio);
             Walk(n.A!, x, y, wa, h, leaves, splits);
             Walk(n.B!, x + wa, y, w - wa, h, leaves, splits);

@@ -211,14 +211,14 @@ public static class SnapNative
     {
         // Zero is S_OK. On failure fall back to GetWindowRect, which includes the invisible resize
         // margins.
-        if (DwmGetWindowAttribute(hwnd, DWMWA_EXTENDED_FRAME_BOUNDS, out var r, Marshal.SizeOf<Services.Native.RECT>()) == 0)
+        if (DwmGetWindowAttribute(hwnd, DWMWA_EXTENDED_FRAME_BOUNDS, out Services.Native.RECT r, Marshal.SizeOf<Services.Native.RECT>()) == 0)
             return r;
         Services.Native.GetWindowRect(hwnd, out var f);
         return f;
     }
 
     public static bool IsCloaked(IntPtr hwnd)
-        => DwmGetWindowAttribute(hwnd, DWMWA_CLOAKED, out var cloaked, sizeof(int)) == 0 && cloaked != 0;
+        => DwmGetWindowAttribute(hwnd, DWMWA_CLOAKED, out int cloaked, sizeof(int)) == 0 && cloaked != 0;
 
     /// <summary>Mark a window click-through, no-activation, tool — the overlay stays inert.</summary>
     public static void MakeClickThroughOverlay(IntPtr hwnd)
