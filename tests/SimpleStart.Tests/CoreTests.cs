@@ -176,14 +176,18 @@ public class LocTests
         var areas = tables["en"].Keys.Select(k => k.Split('.')[0]).ToHashSet();
         var literal = new Regex("\"([A-Z][A-Za-z]*(?:\\.[A-Z][A-Za-z0-9]*)+)\"");
         var binding = new Regex("Binding \\[([A-Za-z0-9.]+)\\]");
+        var files = Directory.EnumerateFiles(src, "*.*", SearchOption.AllDirectories)
+            .Where(f => f.EndsWith(".cs") || f.EndsWith(".xaml")).ToList();
+        // Resource keys (Panel.Bg...) share the dotted shape; they are not strings.
+        var resourceKeys = files.Where(f => f.EndsWith(".xaml"))
+            .SelectMany(f => Regex.Matches(File.ReadAllText(f), "x:Key=\"([^\"]+)\"").Select(m => m.Groups[1].Value))
+            .ToHashSet();
         var missing = new List<string>();
-        foreach (var file in Directory.EnumerateFiles(src, "*.*", SearchOption.AllDirectories)
-                     .Where(f => f.EndsWith(".cs") || f.EndsWith(".xaml")))
+        foreach (var file in files)
         {
             var text = File.ReadAllText(file);
-            var keys = literal.Matches(text).Select(m => m.Groups[1].Value)
-                .Where(k => areas.Contains(k.Split('.')[0]))
-                .Concat(binding.Matches(text).Select(m => m.Groups[1].Value));
+            var keys = (file.EndsWith(".cs") ? literal : binding).Matches(text).Select(m => m.Groups[1].Value)
+                .Where(k => areas.Contains(k.Split('.')[0]) && !resourceKeys.Contains(k));
             foreach (var key in keys)
                 foreach (var (code, table) in tables)
                     if (!table.ContainsKey(key)) missing.Add($"{code}: {key} ({Path.GetFileName(file)})");
