@@ -89,4 +89,76 @@ public static class Native
     [DllImport("kernel32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     public static extern bool CloseHandle(nint handle);
+
+    // ---- Start-button overlay (StartOverlayManager) ----
+
+    public const int GWL_EXSTYLE = -20, WS_EX_TOOLWINDOW = 0x00000080, WS_EX_NOACTIVATE = 0x08000000;
+
+    [DllImport("user32.dll")]
+    public static extern int GetWindowLong(nint hwnd, int index);
+
+    [DllImport("user32.dll")]
+    public static extern int SetWindowLong(nint hwnd, int index, int value);
+
+    private const uint SWP_NOSIZE = 0x0001, SWP_NOMOVE = 0x0002;
+    private static readonly nint HWND_TOPMOST = -1;
+
+    /// <summary>Puts a window back on top of the topmost band (the taskbar rises above it when clicked), without activating it.</summary>
+    public static void KeepTopmost(nint hwnd) =>
+        SetWindowPos(hwnd, HWND_TOPMOST, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE);
+
+    // ---- Keyboard hook (WinKeyHook) ----
+
+    public const int WH_KEYBOARD_LL = 13;
+    public const int WM_KEYDOWN = 0x0100, WM_KEYUP = 0x0101, WM_SYSKEYDOWN = 0x0104, WM_SYSKEYUP = 0x0105;
+    public const uint WM_QUIT = 0x0012;
+    public const uint LLKHF_INJECTED = 0x00000010;
+
+    public delegate nint LowLevelKeyboardProc(int code, nint wParam, nint lParam);
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct KBDLLHOOKSTRUCT { public uint VkCode, ScanCode, Flags, Time; public nuint ExtraInfo; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MSG { public nint Hwnd; public uint Message; public nint WParam, LParam; public uint Time; public int X, Y; }
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern nint SetWindowsHookEx(int id, LowLevelKeyboardProc proc, nint module, uint threadId);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool UnhookWindowsHookEx(nint hook);
+
+    [DllImport("user32.dll")]
+    public static extern nint CallNextHookEx(nint hook, int code, nint wParam, nint lParam);
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+    public static extern nint GetModuleHandle(string? name);
+
+    [DllImport("kernel32.dll")]
+    public static extern uint GetCurrentThreadId();
+
+    [DllImport("user32.dll")]
+    public static extern int GetMessage(out MSG msg, nint hwnd, uint min, uint max);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool PostThreadMessage(uint threadId, uint msg, nint wParam, nint lParam);
+
+    [DllImport("user32.dll")]
+    public static extern short GetAsyncKeyState(int vk);
+
+    private const byte VK_MASK = 0xE8; // unassigned: a press of it means nothing to any program
+    private const uint KEYEVENTF_EXTENDEDKEY = 0x0001;
+
+    /// <summary>
+    /// Injects an unassigned key's press and release, then the Win key's release: Windows then
+    /// sees Win used with another key and does not open its Start menu.
+    /// </summary>
+    public static void MaskedWinRelease(byte winVk)
+    {
+        keybd_event(VK_MASK, 0, 0, 0);
+        keybd_event(VK_MASK, 0, KEYEVENTF_KEYUP, 0);
+        keybd_event(winVk, 0, KEYEVENTF_EXTENDEDKEY | KEYEVENTF_KEYUP, 0);
+    }
 }

@@ -629,6 +629,8 @@ public sealed class QuickNotesWidget : WidgetBase
         // The strip always keeps at least one note, so Active always has an entry to clamp to.
         if (_doc.Notes.Count <= 1) return; // always keep one
         _doc.Notes.RemoveAt(idx);
+        // A tab removed left of the active one shifts the active note down one place.
+        if (idx < _doc.ActiveIndex) _doc.ActiveIndex--;
         // Deleting the last tab while it is active moves the active index onto the new last tab.
         if (_doc.ActiveIndex >= _doc.Notes.Count) _doc.ActiveIndex = _doc.Notes.Count - 1;
         Persist();

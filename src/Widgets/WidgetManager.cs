@@ -374,6 +374,8 @@ public sealed class WidgetManager
         // repeated toggles.
         st.Pinned = !h.IsPinned;
         h.SetPinned(st.Pinned);
+        // The owner follows the pin, as in ShowOne: closing the launcher closes the windows it owns.
+        try { h.Owner = st.Pinned ? null : _owner; } catch { }
         SettingsService.Instance.Save();
         // unpinned while the launcher is hidden: hide it along with the launcher
         if (!st.Pinned && (_owner == null || !_owner.IsVisible))

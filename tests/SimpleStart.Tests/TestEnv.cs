@@ -21,6 +21,10 @@ public static class TestEnv
         ConfigHome = Path.Combine(Path.GetTempPath(), "simplestart-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(ConfigHome);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(ConfigHome, recursive: true); } catch { }
+        };
     }
 }
 
