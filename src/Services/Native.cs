@@ -92,14 +92,6 @@ public static class Native
 
     // ---- Start-button overlay (StartOverlayManager) ----
 
-    public const int GWL_EXSTYLE = -20, WS_EX_TOOLWINDOW = 0x00000080, WS_EX_NOACTIVATE = 0x08000000;
-
-    [DllImport("user32.dll")]
-    public static extern int GetWindowLong(nint hwnd, int index);
-
-    [DllImport("user32.dll")]
-    public static extern int SetWindowLong(nint hwnd, int index, int value);
-
     private const uint SWP_NOSIZE = 0x0001, SWP_NOMOVE = 0x0002;
     private static readonly nint HWND_TOPMOST = -1;
 
@@ -110,7 +102,7 @@ public static class Native
     // ---- Keyboard hook (WinKeyHook) ----
 
     public const int WH_KEYBOARD_LL = 13;
-    public const int WM_KEYDOWN = 0x0100, WM_KEYUP = 0x0101, WM_SYSKEYDOWN = 0x0104, WM_SYSKEYUP = 0x0105;
+    public const int WM_KEYDOWN = 0x0100, WM_SYSKEYDOWN = 0x0104;
     public const uint WM_QUIT = 0x0012;
     public const uint LLKHF_INJECTED = 0x00000010;
 
@@ -144,9 +136,6 @@ public static class Native
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     public static extern bool PostThreadMessage(uint threadId, uint msg, nint wParam, nint lParam);
-
-    [DllImport("user32.dll")]
-    public static extern short GetAsyncKeyState(int vk);
 
     private const byte VK_MASK = 0xE8; // unassigned: a press of it means nothing to any program
     private const uint KEYEVENTF_EXTENDEDKEY = 0x0001;

@@ -5,6 +5,7 @@ using System.Windows.Data;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
+using SimpleStart.Snap;
 
 namespace SimpleStart.Services;
 
@@ -164,8 +165,8 @@ public sealed class StartOverlayManager : IDisposable
         w.SourceInitialized += (_, _) =>
         {
             var h = new WindowInteropHelper(w).Handle;
-            Native.SetWindowLong(h, Native.GWL_EXSTYLE,
-                Native.GetWindowLong(h, Native.GWL_EXSTYLE) | Native.WS_EX_NOACTIVATE | Native.WS_EX_TOOLWINDOW);
+            SnapNative.SetWindowLong(h, SnapNative.GWL_EXSTYLE,
+                SnapNative.GetWindowLong(h, SnapNative.GWL_EXSTYLE) | SnapNative.WS_EX_NOACTIVATE | SnapNative.WS_EX_TOOLWINDOW);
         };
         w.MouseEnter += (_, _) => _hover.Start();
         w.MouseLeave += (_, _) => _hover.Stop();

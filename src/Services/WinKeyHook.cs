@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using SimpleStart.Snap;
 
 namespace SimpleStart.Services;
 
@@ -107,9 +108,9 @@ public sealed class WinKeyHook : IDisposable
         }
         if (_winVk == 0 || !down) return false;
         // Win's release can be lost (Win+L's lock screen takes it): Win is no longer held then.
-        if (Native.GetAsyncKeyState(_winVk) >= 0) { _winVk = 0; return false; }
+        if (SnapNative.GetAsyncKeyState(_winVk) >= 0) { _winVk = 0; return false; }
         _combo = true;
-        if (vk == VK_S && Native.GetAsyncKeyState(VK_SHIFT) < 0)
+        if (vk == VK_S && SnapNative.GetAsyncKeyState(VK_SHIFT) < 0)
         {
             // Swallowed so Windows does not start its own snip as well.
             _eatS = _swallowed = true;
