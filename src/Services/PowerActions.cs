@@ -10,7 +10,11 @@ public static class PowerActions
 
     public static void Lock() => Native.LockWorkStation();
 
-    public static void Sleep() => Native.SetSuspendState(false, false, false);
+    public static void Sleep()
+    {
+        EnableShutdownPrivilege();
+        Native.SetSuspendState(false, false, false);
+    }
 
     public static void Restart() => Shutdown(SHUTDOWN_RESTART);
 

@@ -30,7 +30,10 @@ public static class Profiles
 
     private static readonly JsonSerializerOptions JsonOpts = new() { WriteIndented = true };
 
-    /// <summary>Raised after <see cref="SetActive"/> made another profile current.</summary>
+    /// <summary>
+    /// Raised after <see cref="SetActive"/> made another profile current, and after
+    /// <see cref="Rename"/> or <see cref="Delete"/> changed the list.
+    /// </summary>
     public static event Action? Changed;
 
     /// <summary>%APPDATA%\SimpleStart: global files (the profile list, widget packs, logs).</summary>
@@ -62,7 +65,7 @@ public static class Profiles
         list.Items ??= new();
         list.Items.RemoveAll(p => p == null || string.IsNullOrEmpty(p.Id));
         if (!list.Items.Any(p => p.Id == DefaultId))
-            list.Items.Insert(0, new Profile { Id = DefaultId, Name = Environment.UserName, Color = Palette[0] });
+            list.Items.Insert(0, new Profile { Id = DefaultId, Name = UserInfo.DisplayName, Color = Palette[0] });
         if (!list.Items.Any(p => p.Id == list.ActiveId)) list.ActiveId = DefaultId;
         return list;
     }
@@ -100,6 +103,7 @@ public static class Profiles
         if (p == null || string.IsNullOrWhiteSpace(name)) return;
         p.Name = name.Trim();
         SaveList();
+        Changed?.Invoke();
     }
 
     /// <summary>Removes the profile and its data folder, unless <see cref="CanDelete"/> refuses.</summary>
@@ -110,6 +114,7 @@ public static class Profiles
         SaveList();
         try { Directory.Delete(Path.Combine(RootDir, "profiles", id), recursive: true); }
         catch { /* missing or in use */ }
+        Changed?.Invoke();
     }
 
     public static void SetActive(string id)

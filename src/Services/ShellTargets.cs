@@ -3,8 +3,8 @@ using System.IO;
 namespace SimpleStart.Services;
 
 /// <summary>
-/// Turns a typed search into a place to open: an existing file or folder path, a shell: folder
-/// or a web address. The target is what <see cref="AppCatalog.Launch"/> opens.
+/// Turns a typed search into a place to open: an existing file or folder path or a shell:
+/// folder. The target is what <see cref="AppCatalog.Launch"/> opens.
 /// </summary>
 public static class ShellTargets
 {
@@ -14,14 +14,6 @@ public static class ShellTargets
         // Explorer's "Copy as path" wraps the path in quotes.
         string t = (q ?? "").Trim().Trim('"').Trim();
         if (t.Length == 0) return false;
-
-        if (Uri.TryCreate(t, UriKind.Absolute, out var uri)
-            && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
-        {
-            title = uri.Host;
-            target = t;
-            return true;
-        }
 
         if (t.StartsWith("shell:", StringComparison.OrdinalIgnoreCase) && t.Length > "shell:".Length)
         {

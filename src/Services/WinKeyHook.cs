@@ -12,7 +12,7 @@ namespace SimpleStart.Services;
 /// </summary>
 public sealed class WinKeyHook : IDisposable
 {
-    const int VK_SHIFT = 0x10, VK_LWIN = 0x5B, VK_RWIN = 0x5C, VK_S = 0x53;
+    const int VK_LWIN = 0x5B, VK_RWIN = 0x5C, VK_S = 0x53;
 
     public event Action? Pressed;
     public event Action? SnipRequested;
@@ -110,7 +110,7 @@ public sealed class WinKeyHook : IDisposable
         // Win's release can be lost (Win+L's lock screen takes it): Win is no longer held then.
         if (SnapNative.GetAsyncKeyState(_winVk) >= 0) { _winVk = 0; return false; }
         _combo = true;
-        if (vk == VK_S && SnapNative.GetAsyncKeyState(VK_SHIFT) < 0)
+        if (vk == VK_S && SnapNative.GetAsyncKeyState(SnapNative.VK_SHIFT) < 0)
         {
             // Swallowed so Windows does not start its own snip as well.
             _eatS = _swallowed = true;

@@ -95,18 +95,26 @@ public class ProfilesTests
     }
 
     [Fact]
-    public void Create_does_not_switch_and_rename_keeps_the_id()
+    public void Create_does_not_switch_and_rename_and_delete_raise_Changed()
     {
         var before = Profiles.Current.Id;
         var p = Profiles.Create("Games");
+        // The open panel is rebuilt on Changed, so it must see the list as it is by then.
+        var seen = new List<string>();
+        void OnChanged() => seen.Add(string.Join(",", Profiles.All.Select(x => x.Name)));
+        Profiles.Changed += OnChanged;
         try
         {
             Assert.Equal(before, Profiles.Current.Id);
             Profiles.Rename(p.Id, "Play");
             Assert.Equal("Play", Profiles.All.Single(x => x.Id == p.Id).Name);
+            Profiles.Delete(p.Id);
         }
-        finally { Profiles.Delete(p.Id); }
+        finally { Profiles.Changed -= OnChanged; Profiles.Delete(p.Id); }
         Assert.DoesNotContain(Profiles.All, x => x.Id == p.Id);
+        Assert.Equal(2, seen.Count);
+        Assert.EndsWith(",Play", seen[0]);
+        Assert.DoesNotContain("Play", seen[1]);
     }
 
     [Fact]
@@ -120,11 +128,11 @@ public class ProfilesTests
         try
         {
             Profiles.SetActive(p.Id);
-            Assert.Equal(1, raised);
             Assert.NotEqual(oldDir, Profiles.DataDir);
             Assert.False(Profiles.CanDelete(p.Id));
             Profiles.Delete(p.Id);
             Assert.Contains(Profiles.All, x => x.Id == p.Id);
+            Assert.Equal(1, raised);
         }
         finally
         {

@@ -39,13 +39,11 @@ public class PinStoreTests
 [Collection("Serial")]
 public class ShellTargetsTests
 {
-    [Theory]
-    [InlineData("https://example.com/docs", "example.com", "https://example.com/docs")]
-    [InlineData("  shell:Downloads ", "shell:Downloads", "shell:Downloads")]
-    public void Url_or_shell_folder_becomes_a_target(string q, string title, string target)
+    [Fact]
+    public void Shell_folder_becomes_a_target()
     {
-        Assert.True(ShellTargets.TryResolve(q, out var t, out var tg));
-        Assert.Equal((title, target), (t, tg));
+        Assert.True(ShellTargets.TryResolve("  shell:Downloads ", out var t, out var tg));
+        Assert.Equal(("shell:Downloads", "shell:Downloads"), (t, tg));
     }
 
     [Theory]
