@@ -58,6 +58,8 @@ public sealed class CalendarWidget : WidgetBase
         {
             Style = (Style)Application.Current.FindResource("DialogButtonWidget"),
             Height = 26, Padding = new Thickness(10, 0, 10, 0), Margin = new Thickness(0),
+            // The widget's text font for the digits; the chevron falls back to the icon fonts.
+            FontFamily = new FontFamily("Segoe UI Variable, Segoe UI, Segoe Fluent Icons, Segoe MDL2 Assets"),
         };
         _yearPopup = new Popup { PlacementTarget = _yearButton, Placement = PlacementMode.Bottom,
                                  StaysOpen = false, AllowsTransparency = true };
