@@ -158,7 +158,11 @@ public static class AppCatalog
         {
             // Win32 path, or a Control Panel command (control.exe / control.exe /name X or .cpl):
             // ShellExecute resolves control's App Paths entry itself, so no cmd wrapper is needed.
-            Process.Start(new ProcessStartInfo(appId) { UseShellExecute = true });
+            // A control.exe command hands its arguments on apart from the file name.
+            var psi = appId.StartsWith("control.exe ", StringComparison.OrdinalIgnoreCase)
+                ? new ProcessStartInfo("control.exe", appId[12..]) : new ProcessStartInfo(appId);
+            psi.UseShellExecute = true;
+            Process.Start(psi);
             return;
         }
         Process.Start(new ProcessStartInfo("explorer.exe")
@@ -176,5 +180,6 @@ public static class AppCatalog
 
     /// <summary>start: URI, shell GUID path, .cpl file, or control.exe command.</summary>
     public static bool IsShellCommand(string appId)
-        => appId.IndexOf(':') > 1 || appId.EndsWith(".cpl", StringComparison.OrdinalIgnoreCase);
+        => appId.IndexOf(':') > 1 || appId.EndsWith(".cpl", StringComparison.OrdinalIgnoreCase)
+           || appId.StartsWith("control.exe", StringComparison.OrdinalIgnoreCase);
 }

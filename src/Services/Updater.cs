@@ -149,7 +149,7 @@ public static class Updater
             var path = await DownloadAsync(info);
             InstallAndRestart(path);
         }
-        catch { }
+        catch { App.Notify(Loc.Instance["App.Title"], Loc.Instance["Settings.About.UpdateFailed"]); }
     }
 
     /// <summary>Runs the installer silently and quits the app.</summary>

@@ -394,16 +394,17 @@ public sealed class StartPanelViewModel : INotifyPropertyChanged
         {
             var q = _searchText.Trim();
             // Navigation: file-like paths and known folders appear as a launchable first result.
-            if (ShellTargets.TryResolve(q, out var navTitle, out var navTarget)
-                && !_byId.ContainsKey(navTarget))
+            // A target the catalog already lists shows as that entry.
+            if (ShellTargets.TryResolve(q, out var navTitle, out var navTarget))
             {
                 // IsSearchOnly marks this entry as transient. TogglePin won't pin it as an app,
                 // and it is never added to _byId or _all.
-                want.Add(new AppEntry { Name = navTitle, AppId = navTarget, IsSearchOnly = true });
+                want.Add(_byId.TryGetValue(navTarget, out var known) ? known
+                    : new AppEntry { Name = navTitle, AppId = navTarget, IsSearchOnly = true });
             }
             // Results come from _all, which is sorted A–Z, and are capped at 60 after the optional
             // navigation entry, so at most 61 tiles are shown.
-            foreach (var e in _all.Where(a => Matches(a, q)).Take(60)) want.Add(e);
+            foreach (var e in _all.Where(a => Matches(a, q) && !want.Contains(a)).Take(60)) want.Add(e);
         }
         else want.AddRange(Pinned);
         SyncVisibleTiles(want);
@@ -449,7 +450,8 @@ public sealed class StartPanelViewModel : INotifyPropertyChanged
             // The path is copied into a local before the background call, so a later
             // ChangeShortcutPath doesn't change which path this call loads.
             var img = await Task.Run(() => IconLoader.GetPathIcon(path));
-            if (img != null) fs.Icon = img;
+            // A path changed meanwhile keeps the icon that its own load brings.
+            if (img != null && fs.Path == path) fs.Icon = img;
         }
     }
 

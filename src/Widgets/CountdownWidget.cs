@@ -235,6 +235,8 @@ public sealed class CountdownWidget : WidgetBase
             _hourBox.Text = d.Hour.ToString("00");
             _minBox.Text = d.Minute.ToString("00");
         }
+        // Leaving the edit row, by Save or Cancel, restarts the ticking that opening it stopped.
+        else if (_visible && _target is not null) StartTick();
     }
 
     private void UpdateDateButton()
@@ -328,7 +330,9 @@ public sealed class CountdownWidget : WidgetBase
 
     public override void SaveData()
     {
-        Save();
+        // A title still being typed is taken too, since focus stays in the box when the user
+        // clicks another window.
+        if (_label.IsFocused) CommitTitle(); else Save();
     }
 
     public override void LoadState()

@@ -94,6 +94,8 @@ public sealed class MarkdownEditor : RichTextBox
         var lines = (md ?? "").Replace("\r\n", "\n").Split('\n');
         foreach (var l in lines)
             Document.Blocks.Add(BuildParagraph(l));
+        // Stored numbers may repeat or skip; they are counted afresh as on every edit.
+        Renumber();
         _suppress = false;
         CaretPosition = Document.ContentEnd;
     }
@@ -191,8 +193,11 @@ public sealed class MarkdownEditor : RichTextBox
         int skip = full.Length - StripForKind(full.ToString(), kind).Length;
 
         var sb = new System.Text.StringBuilder();
-        foreach (var r in runs)
+        foreach (var inline in p.Inlines)
         {
+            // A Shift+Enter line break is written as a new line, so its two lines stay apart.
+            if (inline is LineBreak) { sb.Append('\n'); continue; }
+            if (inline is not Run r) continue;
             // A run lying wholly inside the decoration is consumed and contributes nothing; a run
             // straddling the boundary is cut at the remaining skip count.
             if (skip >= r.Text.Length) { skip -= r.Text.Length; continue; }
@@ -723,7 +728,10 @@ public sealed class MarkdownEditor : RichTextBox
             if (LooksLikePrefix(text))
             {
                 _suppress = true;
-                var newP = BuildParagraph(text);
+                // The line is rebuilt from its markdown, which keeps bold, italic, colour and code,
+                // unless a format mark comes before the prefix; then from its plain text.
+                string md = GetParagraphMarkdown(caretP);
+                var newP = BuildParagraph(LooksLikePrefix(md) ? md : text);
                 Document.Blocks.InsertAfter(caretP, newP);
                 Document.Blocks.Remove(caretP);
                 if ((newP.Tag as LineMeta)?.Kind == LineKind.Divider)
@@ -827,7 +835,7 @@ public sealed class MarkdownEditor : RichTextBox
         return t.StartsWith("- ") || t.StartsWith("[] ") || t.StartsWith("[x] ", StringComparison.OrdinalIgnoreCase) ||
                t.Trim() == "---" ||
                text.StartsWith("# ") || text.StartsWith("## ") || text.StartsWith("### ") || text.StartsWith("#### ") ||
-               System.Text.RegularExpressions.Regex.IsMatch(t, @"^\d+\.\s");
+               (System.Text.RegularExpressions.Regex.IsMatch(t, @"^\d+\. ") && int.TryParse(t[..t.IndexOf('.')], out _));
     }
 
     void ReplaceParagraph(Paragraph oldP, Paragraph newP)
@@ -933,8 +941,11 @@ public sealed class MarkdownEditor : RichTextBox
         var beforeSb = new System.Text.StringBuilder();
         var afterSb = new System.Text.StringBuilder();
         bool split = false;
-        foreach (var r in runs)
+        foreach (var inline in p.Inlines)
         {
+            // A line break goes to the side of the caret it stands on.
+            if (inline is LineBreak) { (split ? afterSb : beforeSb).Append('\n'); continue; }
+            if (inline is not Run r) continue;
             string t = r.Text;
             int skip = Math.Min(excess, t.Length);
             excess -= skip;
@@ -1026,6 +1037,19 @@ public sealed class MarkdownEditor : RichTextBox
             }
             else if (IsList(m.Kind) && m.Indent > 0) ChangeIndent(para!, m, -1);
             else StripToBody(para!);
+            e.Handled = true;
+            return;
+        }
+
+        // Backspace at the start of a body line under a divider removes the divider too, rather
+        // than merging the text into the divider's paragraph, which is written as "---" alone.
+        if (e.Key == Key.Back && m.Kind == LineKind.Body && IsCaretAtLineStart(para!)
+            && para!.PreviousBlock is Paragraph { Tag: LineMeta { Kind: LineKind.Divider } } rule)
+        {
+            _suppress = true;
+            Document.Blocks.Remove(rule);
+            _suppress = false;
+            Changed?.Invoke();
             e.Handled = true;
             return;
         }
@@ -1208,8 +1232,15 @@ public sealed class MarkdownEditor : RichTextBox
 
         var sb = new System.Text.StringBuilder();
         int pos = 0;
-        foreach (var r in runs)
+        foreach (var inline in p.Inlines)
         {
+            // A line break inside the selection is copied as a new line.
+            if (inline is LineBreak lb)
+            {
+                if (segStart.CompareTo(lb.ElementStart) <= 0 && segEnd.CompareTo(lb.ElementEnd) >= 0) sb.Append('\n');
+                continue;
+            }
+            if (inline is not Run r) continue;
             int len = r.Text.Length;
             int from = segStart.CompareTo(r.ContentStart) <= 0 ? 0
                 : segStart.CompareTo(r.ContentEnd) >= 0 ? len
@@ -1498,13 +1529,14 @@ public sealed class MarkdownEditor : RichTextBox
     Paragraph ApplyLinePrefix(Paragraph para, string prefix, bool remove)
     {
         string md = ParagraphToMarkdown(para);
-        // Existing indentation is kept whatever prefix is applied. A removed prefix also drops the
-        // indent, since the line is then built from content only.
+        // Existing indentation is kept for a list prefix; a heading must start the line, as
+        // BuildParagraph reads it. A removed prefix also drops the indent, since the line is then
+        // built from content only.
         int lead = md.Length - md.TrimStart(' ').Length;
         string indent = md[..lead];
         string content = StripPrefix(md[lead..]);
 
-        string line = remove ? content : indent + prefix + content;
+        string line = remove ? content : (IsList(TargetKind(prefix)) ? indent : "") + prefix + content;
         var np = BuildParagraph(line);
         Document.Blocks.InsertAfter(para, np);
         Document.Blocks.Remove(para);

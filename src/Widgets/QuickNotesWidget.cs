@@ -446,9 +446,10 @@ public sealed class QuickNotesWidget : WidgetBase
             AddExtension = true
         };
         if (dlg.ShowDialog() != true) return;
-        // UTF-8 without a byte order mark, so the file starts directly with the markdown text.
+        // UTF-8 without a byte order mark, so the file starts directly with the markdown text. A
+        // failed write is shown, so the user does not take the export as done.
         try { File.WriteAllText(dlg.FileName, note.Text, new System.Text.UTF8Encoding(false)); }
-        catch { }
+        catch (Exception ex) { MessageBox.Show(ex.Message, Loc.Instance["Notes.Export"], MessageBoxButton.OK, MessageBoxImage.Warning); }
     }
 
     private static string SafeFileName(string name)

@@ -40,6 +40,7 @@ public sealed class SystemMonitorWidget : WidgetBase
     private bool _countersReady;
     private bool _settingUp;
     private bool _sampling;
+    private bool _closed;
 
     public SystemMonitorWidget()
     {
@@ -70,7 +71,12 @@ public sealed class SystemMonitorWidget : WidgetBase
                 SetupCounters();
                 // Flags are touched only on the UI thread; the first sample runs as soon as
                 // counters exist.
-                Dispatcher.BeginInvoke(new Action(() => { _countersReady = true; _settingUp = false; Sample(); }));
+                // A widget closed while setup ran releases the counters setup went on to create.
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (_closed) { DisposeCounters(); return; }
+                    _countersReady = true; _settingUp = false; Sample();
+                }));
             });
         }
         else if (_countersReady)
@@ -154,6 +160,7 @@ public sealed class SystemMonitorWidget : WidgetBase
     {
         // Release the native counters — the view is recreated per page, so without this
         // they would leak whenever the widget's TTL expires or the page changes.
+        _closed = true;
         DisposeCounters();
     }
 
@@ -189,9 +196,9 @@ public sealed class SystemMonitorWidget : WidgetBase
 
             double? ramUsedPct = null;
             double ramUsedGb = 0, ramTotalGb = 0;
-            if (ramC != null && totalRam > 0)
+            // A failed read leaves the row unavailable instead of showing nothing available.
+            if (ramC != null && totalRam > 0 && SafeNext(ramC, double.NaN) is var avail && !double.IsNaN(avail))
             {
-                var avail = SafeNext(ramC);
                 var used = totalRam - avail;
                 // Example: total 16 384 MB, available 4 096 MB, used 12 288 MB, which is 75% and
                 // "12.0 / 16.0 GB".
@@ -201,6 +208,8 @@ public sealed class SystemMonitorWidget : WidgetBase
             }
 
             double? gpu = null;
+            // GPU engine instances are per process, so the 3D set is brought up to date each time.
+            if (gpuC != null) gpuC = RefreshGpuCounters(gpuC);
             if (gpuC != null)
             {
                 double sum = 0;
@@ -214,6 +223,9 @@ public sealed class SystemMonitorWidget : WidgetBase
                 if (cpu.HasValue) _cpu.Set(cpu.Value, $"{cpu.Value:0}%"); else _cpu.SetUnavailable();
                 if (ramUsedPct.HasValue) _ram.Set(ramUsedPct.Value, $"{ramUsedGb:0.0} / {ramTotalGb:0.0} GB"); else _ram.SetUnavailable();
                 if (gpu.HasValue) _gpu.Set(gpu.Value, $"{gpu.Value:0}%"); else _gpu.SetUnavailable();
+                // The refreshed GPU set is kept, or released when the widget has closed meanwhile.
+                if (!_closed) _gpuCounters = gpuC;
+                else if (gpuC != null) foreach (var c in gpuC) c.Dispose();
                 // Cleared on the UI thread only after the rows update, so the next tick can sample
                 // again.
                 _sampling = false;
@@ -221,10 +233,37 @@ public sealed class SystemMonitorWidget : WidgetBase
         });
     }
 
-    private static double SafeNext(PerformanceCounter c)
+    private static double SafeNext(PerformanceCounter c, double failed = 0)
     {
-        // A failing read counts as zero instead of ending the whole sample.
-        try { return c.NextValue(); } catch { return 0; }
+        // A failing read counts as zero, or as the caller's value, instead of ending the whole sample.
+        try { return c.NextValue(); } catch { return failed; }
+    }
+
+    /// <summary>
+    /// Releases the counters of 3D engine instances that are gone and adds primed ones for new
+    /// instances, so processes that start using the GPU after setup are counted.
+    /// </summary>
+    private static PerformanceCounter[]? RefreshGpuCounters(PerformanceCounter[] current)
+    {
+        HashSet<string> live;
+        try { live = new HashSet<string>(new PerformanceCounterCategory("GPU Engine").GetInstanceNames()); }
+        catch { return current; }
+        var list = new List<PerformanceCounter>();
+        foreach (var c in current)
+            if (live.Remove(c.InstanceName)) list.Add(c); else c.Dispose();
+        foreach (var inst in live)
+        {
+            if (!inst.Contains("engtype_3D", StringComparison.OrdinalIgnoreCase)) continue;
+            PerformanceCounter? c = null;
+            try
+            {
+                c = new PerformanceCounter("GPU Engine", "Utilization Percentage", inst);
+                c.NextValue();
+                list.Add(c);
+            }
+            catch { c?.Dispose(); }
+        }
+        return list.Count > 0 ? list.ToArray() : null;
     }
 
     private static double GetTotalRamMb()

@@ -482,6 +482,8 @@ public sealed class WidgetHost : Window
 
         void Finish()
         {
+            // A PlayOpen started meanwhile has cleared the flag; the close is then cancelled.
+            if (!_closing) return;
             // Passing null removes each animation so the local values set next take effect;
             // without this the held end values (scale .85, slide 18, opacity 0) would keep
             // overriding them.

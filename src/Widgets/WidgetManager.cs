@@ -396,9 +396,11 @@ public sealed class WidgetManager
             try { host.Owner = anchor; } catch { }
         }
 
-        // Positioned before Show so the window does not flash at its old spot.
-        PositionHost(instanceId, host);
-        if (!host.IsVisible)
+        // Positioned before Show so the window does not flash at its old spot. A maximized widget
+        // keeps its bounds, as in ReapplyMonitors.
+        if (!host.IsMaximized) PositionHost(instanceId, host);
+        // A host still playing its close animation is shown again; PlayOpen cancels the pending hide.
+        if (!host.IsVisible || host.IsClosing)
         {
             host.Show();
             host.PlayOpen();

@@ -53,3 +53,14 @@ public class ShellTargetsTests
     public void Plain_words_and_missing_paths_do_not_resolve(string q) =>
         Assert.False(ShellTargets.TryResolve(q, out _, out _));
 }
+
+public class AppCatalogTests
+{
+    [Fact]
+    public void Control_panel_commands_go_to_the_shell_and_app_ids_to_the_apps_folder()
+    {
+        Assert.True(AppCatalog.IsShellCommand("control.exe /name Microsoft.Mouse"));
+        Assert.True(AppCatalog.IsShellCommand("ms-settings:display"));
+        Assert.False(AppCatalog.IsShellCommand("Microsoft.WindowsCalculator_8wekyb3d8bbwe!App"));
+    }
+}

@@ -150,6 +150,10 @@ public class StartPanelViewModelTests
         Assert.False(vm.CanReorder);
         vm.HandleDrop(net, 2, isCenter: false);     // results do not reorder
 
+        // A typed target that the catalog lists shows as its entry.
+        vm.SearchText = "shell:startup";
+        Assert.False(Assert.Single(vm.VisibleTiles.OfType<AppEntry>()).IsSearchOnly);
+
         vm.SearchText = "";
 
         Assert.Equal(4, net.Slot);

@@ -94,5 +94,6 @@ namespace SimpleStart
         public void OpenWidgetCatalog() { }
         public void SwitchProfile(string id) { }
         public void StartAppUpdate() { }
+        public static void Notify(string title, string message, Action? onClick = null) { }
     }
 }
