@@ -235,7 +235,8 @@ public sealed class CountdownWidget : WidgetBase
             _hourBox.Text = d.Hour.ToString("00");
             _minBox.Text = d.Minute.ToString("00");
         }
-        // Leaving the edit row, by Save or Cancel, restarts the ticking that opening it stopped.
+        // Leaving the edit row, by Save or Cancel, restarts the ticking that opening it stopped. The
+        // timer only runs while the tile is shown; OnShown starts it later otherwise.
         else if (_visible && _target is not null) StartTick();
     }
 
@@ -257,8 +258,6 @@ public sealed class CountdownWidget : WidgetBase
         _target = date.Date.AddHours(h).AddMinutes(m);
         ShowEdit(false);
         UpdateDisplay();
-        // The timer only runs while the tile is shown; OnShown starts it later otherwise.
-        if (_visible) StartTick();
         Save();
     }
 
