@@ -36,7 +36,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         foreach (var s in swatches)
             s.NotifySelection(_s.AccentColor);
 
-        // Panel tint — same swatch shape (#22). First entry is "Default" (empty
+        // Panel tint — same swatch shape. First entry is "Default" (empty
         // PanelTint), followed by the same accent palette.
         var tints = new List<AccentSwatch>
         {
@@ -50,8 +50,8 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         foreach (var s in tints)
             s.NotifySelection(_s.PanelTint ?? "");
 
-        // Grid size (#21): -/+ spinners. Each clicks negative/positive by one and goes
-        // through the setters's own clamp (min 4 columns / 3 rows, max 10 / 8 per spec §8.5)
+        // Grid size: -/+ spinners. Each clicks negative/positive by one and goes
+        // through the setters's own clamp (min 4 columns / 3 rows, max 10 / 8)
         // and re-persistence.
         ColumnsDownCommand = new RelayCommand(_ => GridColumns--);
         ColumnsUpCommand   = new RelayCommand(_ => GridColumns++);
@@ -204,7 +204,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         Notify(nameof(ThemeAuto)); Notify(nameof(ThemeLight)); Notify(nameof(ThemeDark));
     }
 
-    // Accent color (#21). Each swatch sets AccentColor, which applies the accent
+    // Accent color. Each swatch sets AccentColor, which applies the accent
     // immediately via ThemeService.SetAccent so panels recolor in place.
     public IReadOnlyList<AccentSwatch> AccentSwatches { get; }
     public string AccentColor
@@ -221,7 +221,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         }
     }
 
-    // Panel tint (#22). Shares the same palette as AccentColor but writes to
+    // Panel tint. Shares the same palette as AccentColor but writes to
     // PanelTint instead, applied via ThemeService.SetTint.
     public IReadOnlyList<AccentSwatch> PanelTintSwatches { get; }
     public string PanelTint
@@ -245,7 +245,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         get => _s.GridColumns;
         set
         {
-            // Customization min/max: 4 columns / 3 rows (spec §8.5).
+            // Customization min/max: 4 columns / 3 rows.
             var v = Math.Clamp(value, 4, 10);
             if (_s.GridColumns == v) return;
             _s.GridColumns = v;
@@ -267,7 +267,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         }
     }
 
-    // Presets (spec §8.5): exactly three, each a radio group — Small (8×5),
+    // Presets: exactly three, each a radio group — Small (8×5),
     // Medium (6×4), Large (5×3); they write the same GridColumns/GridRows
     // the spinners above edit. Derived from those, so they stay in sync.
     public bool GridSmall
@@ -318,8 +318,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         // transparent.
         set { _s.PanelOpacity = Math.Clamp(value, 0.7, 1.0); Apply(); Notify(nameof(PanelOpacity)); }
     }
-    /// <summary>“Show background texture” — show/hide the grain overlay over the panel bg
-    /// (backlog #28).</summary>
+    /// <summary>“Show background texture” — show/hide the grain overlay over the panel bg.</summary>
     public bool ShowBackgroundTexture
     {
         get => _s.ShowBackgroundTexture;
@@ -341,7 +340,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         set { _s.ShowPowerButtons = value; Apply(); Notify(nameof(ShowPowerButtons)); }
     }
 
-    // Quick Link toggles (#21): per-glyph visibility.
+    // Quick Link toggles: per-glyph visibility.
     public bool QuickFileExplorer
     {
         get => _s.QuickFileExplorer;
@@ -383,14 +382,14 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         set { _s.QuickSettings = value; Apply(); Notify(nameof(QuickSettings)); }
     }
 
-    // Window snap (#27, docs/snap_design.md)
+    // Window snap
     public bool SnapEnabled
     {
         get => _s.SnapEnabled;
         set { _s.SnapEnabled = value; Apply(); Notify(nameof(SnapEnabled)); }
     }
 
-    // "Snap to layout" radio group (#27 / spec §7.5): Shift or Always.
+    // "Snap to layout" radio group: Shift or Always.
     public bool SnapTriggerShift
     {
         get => _s.SnapTrigger == SnapTrigger.Shift;
@@ -410,7 +409,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         Notify(nameof(SnapTriggerShift)); Notify(nameof(SnapTriggerAlways));
     }
 
-    // Snap hotkeys inside the panel (#27; spec §7.5).
+    // Snap hotkeys inside the panel.
     public bool SnapHotkeys
     {
         get => _s.SnapHotkeys;
