@@ -374,7 +374,7 @@ public partial class App : Application
         var t = _rebuildDebounce;
         // A stopped timer means no rebuild is pending.
         if (t == null || !t.IsEnabled) return;
-        _rebuildDebounce!.Stop();
+        t.Stop();
         RebuildPanel();
     }
 

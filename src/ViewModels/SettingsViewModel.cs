@@ -246,7 +246,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         set
         {
             // Customization min/max: 4 columns / 3 rows.
-            var v = Math.Clamp(value, 4, 10);
+            var v = Math.Clamp(value, StartPanelViewModel.MinCols, StartPanelViewModel.MaxCols);
             if (_s.GridColumns == v) return;
             _s.GridColumns = v;
             Apply();
@@ -259,7 +259,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged
         set
         {
             // Rows are kept between 3 and 8; for example, 2 becomes 3 and 9 becomes 8.
-            var v = Math.Clamp(value, 3, 8);
+            var v = Math.Clamp(value, StartPanelViewModel.MinVisibleRows, StartPanelViewModel.MaxVisibleRows);
             if (_s.GridRows == v) return;
             _s.GridRows = v;
             Apply();

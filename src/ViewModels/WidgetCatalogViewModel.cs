@@ -216,11 +216,9 @@ public sealed class WidgetCatalogViewModel : INotifyPropertyChanged
             var n = 1;
             foreach (var id in App.Widgets.InstanceIds(_managed.Id))
             {
-                // A separate local is captured so each delete action removes its own instance.
-                var thisId = id;
-                Instances.Add(new WidgetInstanceVm(thisId, $"{ManagedName} {n++}", RefreshCards, () =>
+                Instances.Add(new WidgetInstanceVm(id, $"{ManagedName} {n++}", RefreshCards, () =>
                 {
-                    App.Widgets.DeleteInstance(thisId);
+                    App.Widgets.DeleteInstance(id);
                     RefreshInstances();
                 }));
             }

@@ -322,7 +322,7 @@ public sealed class TimerWidget : WidgetBase
 
 public sealed class TimerDescriptor : IWidget
 {
-    public string Id => "timer";
+    public string Id => TimerWidget.WidgetIdConst;
     public string NameKey => "Widget.Timer.Name";
     public string DescKey => "Widget.Timer.Desc";
     public int GlyphCode => 0xE91C;
