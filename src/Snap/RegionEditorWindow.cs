@@ -193,8 +193,7 @@ public partial class RegionEditorWindow : Window
         else { bar.Width = 7; bar.HorizontalAlignment = System.Windows.HorizontalAlignment.Right; }
         var inner = new Border { Width = 16, Height = 16, BorderThickness = new Thickness(1.5), Child = bar };
         inner.SetResourceReference(Border.BorderBrushProperty, "Text.Primary");
-        var btn = new Button { Style = (Style)FindResource("EditorToolButton"), Content = inner };
-        return btn;
+        return new Button { Style = (Style)FindResource("EditorToolButton"), Content = inner };
     }
 
     void CreateSplitUi(SnapNode split)
@@ -242,8 +241,8 @@ public partial class RegionEditorWindow : Window
             {
                 // The divider's screen position is rounded to whole pixels, matching integer
                 // region geometry, then converted to canvas units.
-                int evx = sr.X + (int)Math.Round(sr.W * sr.Node.Ratio);
-                cx = (evx - _work.Left) / _scale;
+                int dividerX = sr.X + (int)Math.Round(sr.W * sr.Node.Ratio);
+                cx = (dividerX - _work.Left) / _scale;
                 cy = (sr.Y + sr.H / 2.0 - _work.Top) / _scale;
                 // The 6-unit bar and 32-unit eraser are offset by half their size so both stay
                 // centred on the divider line.
@@ -254,9 +253,9 @@ public partial class RegionEditorWindow : Window
             }
             else
             {
-                int ehy = sr.Y + (int)Math.Round(sr.H * sr.Node.Ratio);
+                int dividerY = sr.Y + (int)Math.Round(sr.H * sr.Node.Ratio);
                 cx = (sr.X + sr.W / 2.0 - _work.Left) / _scale;
-                cy = (ehy - _work.Top) / _scale;
+                cy = (dividerY - _work.Top) / _scale;
                 Canvas.SetLeft(ui.Bar, (sr.X - _work.Left) / _scale);
                 Canvas.SetTop(ui.Bar, cy - 3);
                 ui.Bar.Width = sr.W / _scale;

@@ -661,19 +661,19 @@ public sealed class StartPanelViewModel : INotifyPropertyChanged
 
     private void BuildQuickLinks(AppSettings s)
     {
-        void t(bool on, string key, int glyph, string tipKey)
+        void Add(bool on, string key, int glyph, string tipKey)
         {
             if (!on) return;
             QuickLinks.Add(new QuickLinkVm { Key = key, GlyphCode = glyph, Tooltip = Loc.Instance[tipKey], Command = QuickLinkCommand });
         }
-        t(s.QuickFileExplorer, "FileExplorer", 0xE8B7, "Quick.FileExplorer");
-        t(s.QuickDocuments, "Documents", 0xE8A5, "Quick.Documents");
-        t(s.QuickDownloads, "Downloads", 0xE896, "Quick.Downloads");
-        t(s.QuickPictures, "Pictures", 0xEB9F, "Quick.Pictures");
-        t(s.QuickMusic, "Music", 0xE8D6, "Quick.Music");
-        t(s.QuickVideos, "Videos", 0xE8B2, "Quick.Videos");
-        t(s.QuickWidgetCatalog, "WidgetCatalog", 0xE71D, "Quick.WidgetCatalog");
-        t(s.QuickSettings, "Settings", 0xE713, "Quick.Settings");
+        Add(s.QuickFileExplorer, "FileExplorer", 0xE8B7, "Quick.FileExplorer");
+        Add(s.QuickDocuments, "Documents", 0xE8A5, "Quick.Documents");
+        Add(s.QuickDownloads, "Downloads", 0xE896, "Quick.Downloads");
+        Add(s.QuickPictures, "Pictures", 0xEB9F, "Quick.Pictures");
+        Add(s.QuickMusic, "Music", 0xE8D6, "Quick.Music");
+        Add(s.QuickVideos, "Videos", 0xE8B2, "Quick.Videos");
+        Add(s.QuickWidgetCatalog, "WidgetCatalog", 0xE71D, "Quick.WidgetCatalog");
+        Add(s.QuickSettings, "Settings", 0xE713, "Quick.Settings");
     }
 
     private void Power(string key)

@@ -53,7 +53,7 @@ public sealed class CountdownWidget : WidgetBase
         _label.SetResourceReference(Control.ForegroundProperty, "Text.Primary");
         _label.SetResourceReference(TextBoxBase.CaretBrushProperty, "Accent");
         _label.LostFocus += (_, _) => CommitTitle();
-        _label.KeyDown += (_, e) => { if (e.Key == Key.Enter) { CommitTitle(); Keyboard_ClearFocus(); e.Handled = true; } };
+        _label.KeyDown += (_, e) => { if (e.Key == Key.Enter) { CommitTitle(); ClearTitleFocus(); e.Handled = true; } };
 
         _display = new TextBlock
         {
@@ -199,7 +199,7 @@ public sealed class CountdownWidget : WidgetBase
     /// <summary>
     /// Moving focus to the widget itself takes it off the title box, which ends editing.
     /// </summary>
-    private void Keyboard_ClearFocus() => Focus();
+    private void ClearTitleFocus() => Focus();
 
     private TextBox MakeBox(double width, string placeholder)
     {

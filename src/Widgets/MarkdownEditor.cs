@@ -497,7 +497,7 @@ public sealed class MarkdownEditor : RichTextBox
 
     Run MakeLinkRun(string url, double fontSize)
     {
-        var run = new Run(url)
+        return new Run(url)
         {
             FontSize = fontSize,
             FontWeight = FontWeights.SemiBold,
@@ -506,7 +506,6 @@ public sealed class MarkdownEditor : RichTextBox
             Tag = "content",
             ToolTip = url + "\n" + SimpleStart.Services.Loc.Instance["Notes.LinkHint"]
         };
-        return run;
     }
 
     static void OpenLink(string url)
@@ -1338,10 +1337,10 @@ public sealed class MarkdownEditor : RichTextBox
     {
         var segs = ParseInline(text);
         if (segs.Any(s => s.Bold || s.Ital || s.Strike || s.Under || s.Code || s.Color is not null)) return true;
-        int seg = 0; foreach (var s in segs) seg += s.Text.Length;
+        int plainLen = 0; foreach (var s in segs) plainLen += s.Text.Length;
         // Markup that was consumed without leaving a flag, such as a matched "<u></u>" around
         // nothing, still makes the text count as markdown.
-        return seg != text.Length; // some delimiter was consumed by the parser
+        return plainLen != text.Length; // some delimiter was consumed by the parser
     }
 
     static int PlainLengthOf(string md)
@@ -1545,13 +1544,13 @@ public sealed class MarkdownEditor : RichTextBox
 
     public void InsertDivider()
     {
-        var caret = CaretPosition?.Paragraph;
+        var caretPara = CaretPosition?.Paragraph;
         _suppress = true;
         var rule = BuildParagraph("---");
         var newline = BuildParagraph("");
-        if (caret != null)
+        if (caretPara != null)
         {
-            Document.Blocks.InsertAfter(caret, rule);
+            Document.Blocks.InsertAfter(caretPara, rule);
             Document.Blocks.InsertAfter(rule, newline);
         }
         else
@@ -1649,8 +1648,7 @@ public sealed class MarkdownEditor : RichTextBox
     {
         MenuItem Item(string key, System.Windows.Input.RoutedUICommand cmd)
         {
-            var it = new MenuItem { Header = SimpleStart.Services.Loc.Instance[key], Command = cmd, CommandTarget = this };
-            return it;
+            return new MenuItem { Header = SimpleStart.Services.Loc.Instance[key], Command = cmd, CommandTarget = this };
         }
         var menu = new ContextMenu();
         menu.Items.Add(Item("Edit.Cut", ApplicationCommands.Cut));

@@ -104,14 +104,14 @@ public sealed class OleImageDrop : IDisposable
 
     private sealed class DropTarget : IDropTarget
     {
-        private readonly OleImageDrop _o;
+        private readonly OleImageDrop _owner;
         private bool _accept;
-        public DropTarget(OleImageDrop o) { _o = o; }
+        public DropTarget(OleImageDrop o) { _owner = o; }
 
         public int DragEnter(IDataObject data, int keyState, POINTL pt, ref int effect)
         {
             int allowed = effect;
-            _accept = _o.CanAccept(data);
+            _accept = _owner.CanAccept(data);
             // Reports copy only when the data is usable and the source allows copy. Otherwise it
             // reports none, so the cursor shows that a drop is refused.
             effect = _accept && (allowed & DROPEFFECT_COPY) != 0 ? DROPEFFECT_COPY : DROPEFFECT_NONE;
@@ -135,8 +135,8 @@ public sealed class OleImageDrop : IDisposable
             // Falls back to checking the data again in case DragEnter rejected it or never ran.
             // The source's allowed effects must still include copy, since copy is the only effect
             // this target ever reports.
-            bool ok = (_accept || _o.CanAccept(data)) && (allowed & DROPEFFECT_COPY) != 0;
-            if (ok) _o.RaiseDropped(data, pt);
+            bool ok = (_accept || _owner.CanAccept(data)) && (allowed & DROPEFFECT_COPY) != 0;
+            if (ok) _owner.RaiseDropped(data, pt);
             effect = ok ? DROPEFFECT_COPY : DROPEFFECT_NONE;
             // Clears the flag so that a later drag whose DragEnter fails cannot be accepted
             // because of this one.

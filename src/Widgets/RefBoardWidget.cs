@@ -500,8 +500,7 @@ public sealed class RefBoardWidget : WidgetBase
             // The check for a closed board is repeated after each await, because the widget may
             // close while work runs off the UI thread.
             if (bytes == null || bytes.Length == 0 || _closed) return;
-            var captured = bytes;
-            bmp = await Task.Run(() => DecodeFrozen(captured));
+            bmp = await Task.Run(() => DecodeFrozen(bytes));
         }
         catch { return; }
         if (bmp == null || _closed) return;
@@ -523,8 +522,7 @@ public sealed class RefBoardWidget : WidgetBase
         BitmapSource? bmp;
         try
         {
-            var captured = bytes;
-            bmp = await Task.Run(() => DecodeFrozen(captured));
+            bmp = await Task.Run(() => DecodeFrozen(bytes));
         }
         catch { return; }
         if (bmp == null || _closed) return;
@@ -1189,10 +1187,10 @@ public sealed class RefBoardWidget : WidgetBase
         FocusBoard();
         var b = ToBoard(e.GetPosition(_viewport));
         StartRotate(b);
-        if (e.OriginalSource is UIElement corner)
+        if (e.OriginalSource is UIElement pad)
         {
-            corner.CaptureMouse();
-            _captured = corner;
+            pad.CaptureMouse();
+            _captured = pad;
         }
         e.Handled = true;
     }
@@ -1255,14 +1253,14 @@ public sealed class RefBoardWidget : WidgetBase
         if (_sel.Count < 1) return;
         FocusBoard();
         var bb = SelAabb();
-        var ptsA = new Point[4]
+        var boxCorners = new Point[4]
         {
             new(bb.Left, bb.Top), new(bb.Right, bb.Top), new(bb.Right, bb.Bottom), new(bb.Left, bb.Bottom)
         };
-        _scaleStartCorner = ptsA[corner];
+        _scaleStartCorner = boxCorners[corner];
         // The anchor is the diagonally opposite corner, at index (corner+2)%4 in the TL, TR, BR,
         // BL order.
-        _scaleAnchor = ptsA[(corner + 2) % 4];
+        _scaleAnchor = boxCorners[(corner + 2) % 4];
         _scaleGroup = _sel.Select(it => (it, it.X, it.Y, it.W)).ToList();
         _preDrag = SnapshotNow();
         _mode = Mode.GroupScale;
@@ -1726,8 +1724,7 @@ public sealed class RefBoardWidget : WidgetBase
         BitmapSource? bmp;
         try
         {
-            var captured = bytes;
-            bmp = await Task.Run(() => DecodeFrozen(captured));
+            bmp = await Task.Run(() => DecodeFrozen(bytes));
         }
         catch { return; }
         if (bmp == null || _closed) return;

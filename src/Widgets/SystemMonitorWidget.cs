@@ -34,7 +34,7 @@ public sealed class SystemMonitorWidget : WidgetBase
 
     private DispatcherTimer? _timer;
     private PerformanceCounter? _cpuCounter;
-    private PerformanceCounter? _ramAvailMb;
+    private PerformanceCounter? _ramAvailCounter;
     private PerformanceCounter[]? _gpuCounters;
     private double _totalRamMb;
     private bool _countersReady;
@@ -116,13 +116,13 @@ public sealed class SystemMonitorWidget : WidgetBase
         // RAM — used = total - available.
         try
         {
-            _ramAvailMb = new PerformanceCounter("Memory", "Available MBytes");
+            _ramAvailCounter = new PerformanceCounter("Memory", "Available MBytes");
             // Total RAM comes from the GC's view of available memory; zero disables the RAM row.
             _totalRamMb = GetTotalRamMb();
         }
         catch
         {
-            _ramAvailMb = null;
+            _ramAvailCounter = null;
         }
 
         // GPU — sum utilization across 3D engines.
@@ -168,8 +168,8 @@ public sealed class SystemMonitorWidget : WidgetBase
     {
         _cpuCounter?.Dispose();
         _cpuCounter = null;
-        _ramAvailMb?.Dispose();
-        _ramAvailMb = null;
+        _ramAvailCounter?.Dispose();
+        _ramAvailCounter = null;
         if (_gpuCounters != null)
             foreach (var c in _gpuCounters) c.Dispose();
         _gpuCounters = null;
@@ -186,7 +186,7 @@ public sealed class SystemMonitorWidget : WidgetBase
         // Fields are copied so the background task keeps using the same counters even if they are
         // replaced meanwhile.
         var cpuC = _cpuCounter;
-        var ramC = _ramAvailMb;
+        var ramC = _ramAvailCounter;
         var gpuC = _gpuCounters;
         var totalRam = _totalRamMb;
 

@@ -51,12 +51,12 @@ public sealed class WidgetHost : Window
     public event Action? GeometryChanged;
     public event Action? PinRequested;
     public event Action? MaximizeChanged;
-    public event Action? Deactivated2;
+    public event Action? WidgetDeactivated;
 
     protected override void OnDeactivated(EventArgs e)
     {
         base.OnDeactivated(e);
-        Deactivated2?.Invoke();
+        WidgetDeactivated?.Invoke();
     }
 
     public WidgetHost(WidgetBase widget)
@@ -444,7 +444,7 @@ public sealed class WidgetHost : Window
     public void PlayOpen()
     {
         var ease = new System.Windows.Media.Animation.QuinticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut };
-        const int ms = 240;
+        const int ms = WidgetKit.OpenAnimMs;
         _closing = false;
         SetAnimCache(true);
         _scale.ScaleX = .85; _scale.ScaleY = .85;
@@ -453,15 +453,15 @@ public sealed class WidgetHost : Window
         // Only the ScaleX animation carries the completion handler; all four open animations share
         // the 240 ms duration except opacity, which ends earlier at 150 ms, so scale is the last
         // to finish.
-        var anim = Anim2(.85, 1, TimeSpan.FromMilliseconds(ms), ease);
+        var anim = Anim(.85, 1, TimeSpan.FromMilliseconds(ms), ease);
         // The closing flag guards the cache drop: if a close starts before the open finishes, the
         // open's completion must not strip the cache the close is still using.
         anim.Completed += (_, _) => { if (!_closing) { SetAnimCache(false); } };
         _scale.BeginAnimation(ScaleTransform.ScaleXProperty, anim);
-        _scale.BeginAnimation(ScaleTransform.ScaleYProperty, Anim2(.85, 1, TimeSpan.FromMilliseconds(ms), ease));
-        _translate.BeginAnimation(TranslateTransform.YProperty, Anim2(18, 0, TimeSpan.FromMilliseconds(ms), ease));
+        _scale.BeginAnimation(ScaleTransform.ScaleYProperty, Anim(.85, 1, TimeSpan.FromMilliseconds(ms), ease));
+        _translate.BeginAnimation(TranslateTransform.YProperty, Anim(18, 0, TimeSpan.FromMilliseconds(ms), ease));
         _animHost.BeginAnimation(OpacityProperty,
-            Anim2(0, 1, TimeSpan.FromMilliseconds(150), ease));
+            Anim(0, 1, TimeSpan.FromMilliseconds(150), ease));
     }
 
     /// <summary>
@@ -472,13 +472,13 @@ public sealed class WidgetHost : Window
     public void PlayClose(Action onDone)
     {
         var ease = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseIn };
-        const int ms = 160;
+        const int ms = WidgetKit.CloseAnimMs;
         _closing = true;
         SetAnimCache(true);
-        _scale.BeginAnimation(ScaleTransform.ScaleXProperty, Anim2(1, .85, TimeSpan.FromMilliseconds(ms), ease));
-        _scale.BeginAnimation(ScaleTransform.ScaleYProperty, Anim2(1, .85, TimeSpan.FromMilliseconds(ms), ease));
-        _translate.BeginAnimation(TranslateTransform.YProperty, Anim2(0, 18, TimeSpan.FromMilliseconds(ms), ease));
-        var anim = Anim2(1, 0, TimeSpan.FromMilliseconds(ms), ease);
+        _scale.BeginAnimation(ScaleTransform.ScaleXProperty, Anim(1, .85, TimeSpan.FromMilliseconds(ms), ease));
+        _scale.BeginAnimation(ScaleTransform.ScaleYProperty, Anim(1, .85, TimeSpan.FromMilliseconds(ms), ease));
+        _translate.BeginAnimation(TranslateTransform.YProperty, Anim(0, 18, TimeSpan.FromMilliseconds(ms), ease));
+        var anim = Anim(1, 0, TimeSpan.FromMilliseconds(ms), ease);
 
         void Finish()
         {
@@ -506,6 +506,6 @@ public sealed class WidgetHost : Window
         _animHost.BeginAnimation(OpacityProperty, anim);
     }
 
-    private static System.Windows.Media.Animation.DoubleAnimation Anim2(double from, double to, TimeSpan dur, System.Windows.Media.Animation.IEasingFunction ease)
+    private static System.Windows.Media.Animation.DoubleAnimation Anim(double from, double to, TimeSpan dur, System.Windows.Media.Animation.IEasingFunction ease)
         => new(from, to, dur) { EasingFunction = ease };
 }

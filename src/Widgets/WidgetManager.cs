@@ -281,9 +281,7 @@ public sealed class WidgetManager
                 _batchDirty |= UpdateGeometry(id, h);
             h.Widget.SaveData();
             h.Widget.OnHidden();
-            // Local copy captured so the completion callback hides this window.
-            var hh = h;
-            hh.PlayClose(() => hh.Hide());
+            h.PlayClose(() => h.Hide());
         }
         }
         finally
@@ -355,12 +353,12 @@ public sealed class WidgetManager
 
         // Min sizes come from the widget type and bound any restored size below.
         var host = new WidgetHost(view) { MinWidth = w.MinSize.Width, MinHeight = w.MinSize.Height };
-        var st2 = GetState(instanceId);
+        var saved = GetState(instanceId);
         // NaN in settings means no stored size, so the type's default size is used.
-        host.Width = double.IsNaN(st2.Width) ? w.DefaultSize.Width : st2.Width;
-        host.Height = double.IsNaN(st2.Height) ? w.DefaultSize.Height : st2.Height;
+        host.Width = double.IsNaN(saved.Width) ? w.DefaultSize.Width : saved.Width;
+        host.Height = double.IsNaN(saved.Height) ? w.DefaultSize.Height : saved.Height;
         host.GeometryChanged += () => SaveGeometry(instanceId, host);
-        host.Deactivated2 += () => WidgetDeactivated?.Invoke();
+        host.WidgetDeactivated += () => WidgetDeactivated?.Invoke();
         host.PinRequested += () => TogglePin(instanceId);
         _hosts[instanceId] = host;
     }
@@ -433,14 +431,14 @@ public sealed class WidgetManager
         }
 
         WidgetPos? pos = null;
-        string? key2 = null;
+        string? posKey = null;
         // Screens is never null here since the block above fills it when empty.
         if (st.Screen is { } cur && MonitorExists(cur, monitors)
             && st.Screens!.TryGetValue(cur, out var curPos))
         {
             // open where the widget last was
             pos = curPos;
-            key2 = cur;
+            posKey = cur;
         }
         // no memory on the current monitor; fall back to any monitor offering a remembered
         // position, still clamped to the monitor it's being placed on
@@ -452,7 +450,7 @@ public sealed class WidgetManager
                 if (!MonitorExists(kv.Key, monitors))
                     continue; // monitor's been unplugged
                 pos = kv.Value;
-                key2 = kv.Key;
+                posKey = kv.Key;
                 break;
             }
         }
@@ -465,7 +463,7 @@ public sealed class WidgetManager
             host.Top = pos.Y;
             // If it moved off onto a different monitor (e.g. that monitor went away) make sure
             // it still shows up where it'll actually be seen.
-            ClampInto(host, WorkAreaDipOf(key2!, monitors));
+            ClampInto(host, WorkAreaDipOf(posKey!, monitors));
             return;
         }
 
@@ -577,7 +575,7 @@ public sealed class WidgetManager
         {
             // The handle is zero before the window is first shown; then only the flat fields are
             // updated.
-            var handle = new WindowInteropHelper((Window)host).Handle;
+            var handle = new WindowInteropHelper(host).Handle;
             if (handle != System.IntPtr.Zero)
             {
                 var m = SnapNative.FromWindow(handle);      // the monitor the widget is over
